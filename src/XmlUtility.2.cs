@@ -53,8 +53,7 @@ namespace Node.Xml
         {
             string date = "";
 
-            // The year is not padded, so year 5 gives "5-01-01", not four digits.
-            date = dateTime.Year + "-";
+            date = dateTime.Year.ToString("0000", CultureInfo.InvariantCulture) + "-";
             // month
             if (dateTime.Month <= 9)
                 date = date + "0" + dateTime.Month + "-";
@@ -207,12 +206,11 @@ namespace Node.Xml
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(xml);
+                _validateMessage = "";
                 return true;
             }
             catch (System.Exception ex)
             {
-                // The message is only set on failure and is never cleared by a later success, so
-                // it may describe an earlier call.
                 _validateMessage = "Not a well formed xml instance: " + ex.Message;
                 return false;
             }
