@@ -147,6 +147,7 @@ namespace Node.Xml
 				{
 					schemaSet.Add( null, reader );
 				}
+				schemaSet.Compile();
 			
 				//The schemaSet.Schemas returns a collection of
 				//schemas in namespace table
@@ -195,6 +196,7 @@ namespace Node.Xml
 				XmlReaderSettings setting = new XmlReaderSettings();
 				setting.ValidationType = ValidationType.Schema;
 				setting.ValidationFlags |= XmlSchemaValidationFlags.ProcessSchemaLocation;
+				setting.XmlResolver = new XmlUrlResolver();
 				if(ShowWarning)
 					setting.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
 					
@@ -542,6 +544,8 @@ namespace Node.Xml
 					XmlSchemaComplexType baseComplexType = (XmlSchemaComplexType)baseSchemaObject;
 					if(baseComplexType.Attributes != null)
 						WriteSampleAttributes(baseComplexType.Attributes);
+					if(complexContentExtension.Attributes != null)
+						WriteSampleAttributes(complexContentExtension.Attributes);
 					//Parti
 					if(baseComplexType.Particle != null)
 						WriteSampleParticle(baseComplexType.Particle);	
@@ -551,9 +555,6 @@ namespace Node.Xml
 					WriteSampleValue(baseSchemaObject);
 				}
 				
-				if(complexContentExtension.Attributes != null)
-					WriteSampleAttributes(complexContentExtension.Attributes);
-					
 				if(complexContentExtension.Particle != null)
 					WriteSampleParticle(complexContentExtension.Particle);	
 			}
@@ -572,11 +573,11 @@ namespace Node.Xml
 			{
 				XmlSchemaSimpleContentExtension simpleContentExtension = (XmlSchemaSimpleContentExtension)content;
 				XmlQualifiedName baseName = simpleContentExtension.BaseTypeName;
-				XmlSchemaObject baseSchemaObject = xmlSchema.SchemaTypes[baseName];
-				WriteSampleValue(baseSchemaObject);
+				XmlSchemaObject baseSchemaObject = xmlSchema.SchemaTypes[baseName] ?? XmlSchemaType.GetBuiltInSimpleType(baseName);
 				
 				if(simpleContentExtension.Attributes != null)
 					WriteSampleAttributes(simpleContentExtension.Attributes);
+				WriteSampleValue(baseSchemaObject);
 			}
 			else if(content is XmlSchemaSimpleContentRestriction)
 			{
@@ -658,11 +659,11 @@ namespace Node.Xml
 				XmlSchemaSimpleTypeContent simpleType = ((XmlSchemaSimpleType)schemaType).Content;
    
 				//Restriction or List
-				if(simpleType is XmlSchemaSimpleTypeRestriction)
+				if(simpleType is XmlSchemaSimpleTypeRestriction && ((XmlSchemaSimpleTypeRestriction)simpleType).Facets.Count > 0)
 					WriteSampleRestrictionValue((XmlSchemaSimpleTypeRestriction)simpleType);
 				else
 					//Write Sample Value bases on SchemaType name
-					WriteSampleDataValue(((XmlSchemaSimpleType)schemaType).Name);
+					WriteSampleDataValue(((XmlSchemaSimpleType)schemaType).QualifiedName.Name);
 			}			
 			else
 			{					
