@@ -389,13 +389,13 @@ namespace Node.Xml
                 string[] xpaths = source.Split(",".ToCharArray());
                 foreach (string path in xpaths)
                 {
-                    XPathNodeIterator nodeIterator = validateNode.Select(path);
+                    XPathNodeIterator nodeIterator = validateNode.Select(path, nsMgr);
                     nodeCount += nodeIterator.Count;
                 }
             }
             else
             {
-                XPathNodeIterator nodeList = validateNode.Select(source);
+                XPathNodeIterator nodeList = validateNode.Select(source, nsMgr);
                 nodeCount += nodeList.Count;
 
             }
