@@ -196,7 +196,8 @@ namespace Node.Xml
 		///</returns>
 		private string Initialize(XmlDocument mappingDoc) 
 		{
-			instanceKeys = new Hashtable();
+			if (instanceKeys == null)
+				instanceKeys = new Hashtable();
 			dbKeys = new Hashtable();
 			
 			namespaceMgr = XmlUtility.GetNamespaceManager(xmlInstance);
@@ -848,7 +849,7 @@ namespace Node.Xml
 			{
 				max = int.Parse(maxLength.Value, CultureInfo.CurrentCulture);
 			}
-			object theValue = null;
+			object theValue = DBNull.Value;
 			XmlAttribute typeAttribute = element.Attributes["type"];
 			if (typeAttribute != null) 
 			{
@@ -962,7 +963,7 @@ namespace Node.Xml
 		///<returns>Object that represents the complex element.</returns>
 		private object AddDate(XmlNode addDate, XmlNode xmlNodeInstance, DataRow dr) 
 		{
-			object value = null;
+			object value = DBNull.Value;
 			XmlNode addDateSource = addDate.SelectSingleNode("Source");
 			bool foundSourceDate = false;
 			DateTime sourceDate = DateTime.Now;
