@@ -103,4 +103,15 @@ public class XmlRuleValidationTests
 		validation.MaxErrorNumber = -1;
 		Assert.Equal("Qty &amp; more,second", Messages(Validate(rules)));
 	}
+
+	[Fact]
+	public void SqlValueAndSqlDataListLookUpTheDatabase()
+	{
+		Db.Run("drop table if exists product", "create table product (code varchar(10), name varchar(20))", "insert into product values ('AB12', 'Bolt'), ('CD34', 'Nut')");
+		string rules = "<DBSource><DB name='main' providerName='MySqlConnector' connectionString='" + Db.ConnectionString + "'/></DBSource><ParentNode id='p' root='/o:Order/o:Item'>"
+			+ Node("n1", "o:Code", "<Validator type='RegExp'>^Bolt$</Validator>", value: "<Value type='SQLVALUE' source='main'>select name from product where code = 'xpath:$.$'</Value>")
+			+ Node("n2", "o:Code", "<Validator type='SQLDataList' source='main'>select code from product where name &lt;&gt; 'xpath:$../o:Name$'</Validator>") + "</ParentNode>";
+		Assert.Equal("yes,yes,no,no", Messages(Validate(rules, "<o:Order xmlns:o='urn:o'><o:Item><o:Code>AB12</o:Code><o:Name>it's</o:Name></o:Item>"
+			+ "<o:Item><o:Code>CD34</o:Code><o:Name>Nut</o:Name></o:Item></o:Order>")));
+	}
 }
