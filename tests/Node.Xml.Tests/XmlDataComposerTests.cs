@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Xml;
 using Node.Xml;
 using Xunit;
@@ -87,10 +88,22 @@ public class XmlDataComposerTests
 	[Fact]
 	public void MetaDataNamespacesReachTheTemplate()
 	{
-		Assert.Equal("<Customers xmlns=\"urn:c\"><Customer><Name>Ann</Name></Customer></Customers>",
-			Generate("<Customers xmlns='urn:c'><Customer><Name/></Customer></Customers>", @"<Mapping><Element><Name>c:Customers/c:Customer</Name></Element>
-				<SQL>select name from customer where id = 1</SQL><Map><Element>c:Name</Element><Value>name</Value></Map></Mapping>",
+		Assert.Equal("<Customers xmlns=\"urn:c\" xmlns:x=\"urn:x\"><Customer><x:Name>Ann</x:Name></Customer></Customers>",
+			Generate("<Customers xmlns='urn:c' xmlns:x='urn:x'><Customer><x:Name/></Customer></Customers>", @"<Mapping><Element><Name>c:Customers/c:Customer</Name></Element>
+				<SQL>select name from customer where id = 1</SQL><Map><Element>x:Name</Element><Value>name</Value></Map></Mapping>",
 				"<MetaData><Namespaces><NameValues><Name>c</Name><Value>urn:c</Value></NameValues></Namespaces></MetaData>"));
+	}
+
+	[Fact]
+	public void KeysAndDatabaseCanBeHandedIn()
+	{
+		XmlDocument instance = new XmlDocument();
+		instance.LoadXml("<r><C><Id>2</Id><Name/></C></r>");
+		XmlDataComposer composer = new XmlDataComposer(@"<MappingScript><Mapping><Element><Name>r/C</Name></Element><InstanceKeys><Key name='cid'>Id</Key></InstanceKeys>
+			<SQL>select name from customer where id = @cid@ and status = '@status@'</SQL><Map><Element>Name</Element><Value>name</Value></Map></Mapping></MappingScript>", instance);
+		composer.DB = Db.Adapter();
+		composer.KeyValues = new Hashtable { { "status", "silver" } };
+		Assert.Equal("<r><C><Id>2</Id><Name>Bob</Name></C></r>", composer.Generate());
 	}
 
 	[Fact]

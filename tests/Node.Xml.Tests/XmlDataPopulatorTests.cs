@@ -74,11 +74,12 @@ public class XmlDataPopulatorTests
 	}
 
 	[Fact]
-	public void KeysSetBeforeConvertReachTheMapping()
+	public void KeysAndDatabaseSetBeforeConvertReachTheMapping()
 	{
-		XmlDataPopulator populator = new XmlDataPopulator(string.Format(@"<MappingScript><DataSource providerName='MySqlConnector'><Value>{0}</Value></DataSource>
-			<Mapping type='UPDATE'><RootXPath>/Order</RootXPath><SQL>select * from orders where order_no = '@no@'</SQL>
-			<Map><Value>customer</Value><Element type='InstanceKey'>who</Element></Map></Mapping></MappingScript>", Db.ConnectionString), Document("<Order/>"));
+		XmlDataPopulator populator = new XmlDataPopulator(@"<MappingScript><Mapping type='UPDATE'><RootXPath>/Order</RootXPath>
+			<SQL>select * from orders where order_no = '@no@'</SQL><Map><Value>customer</Value><Element type='InstanceKey'>who</Element></Map></Mapping></MappingScript>",
+			Document("<Order/>"));
+		populator.DB = Db.Adapter();
 		Hashtable keys = new Hashtable { { "no", "A1" }, { "who", "Kim" } };
 		populator.SetKeyValuePairs(keys);
 		Assert.Equal("SUCCESS", populator.Convert());
