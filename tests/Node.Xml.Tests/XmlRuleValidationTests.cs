@@ -11,22 +11,18 @@ public class XmlRuleValidationTests
 	const string Source = "<o:Order xmlns:o='urn:o'><o:Code>AB12</o:Code><o:Amount>12.50</o:Amount>"
 		+ "<o:Line><o:Qty>1</o:Qty></o:Line><o:Line><o:Qty>x</o:Qty></o:Line><o:Line><o:Qty>3</o:Qty></o:Line></o:Order>";
 
-	internal static XmlRuleValidation Validate(string rules, string source = Source)
-	{
-		XmlRuleValidation validation = new XmlRuleValidation(new XPathDocument(new StringReader("<Rules>" + rules + "</Rules>")),
-			new XPathDocument(new StringReader(source)));
-		return validation;
-	}
+	static XmlRuleValidation Validate(string rules, string source = Source) =>
+		new XmlRuleValidation(new XPathDocument(new StringReader("<Rules>" + rules + "</Rules>")), new XPathDocument(new StringReader(source)));
 
-	internal static string Messages(XmlRuleValidation validation, string field = "MessageText")
+	static string Messages(XmlRuleValidation validation)
 	{
 		validation.Validates();
 		XmlDocument document = new XmlDocument();
 		document.LoadXml(validation.GetValidateMessage());
-		return string.Join(",", document.SelectNodes("//" + field).Cast<XmlNode>().Select(node => node.InnerText));
+		return string.Join(",", document.SelectNodes("//MessageText").Cast<XmlNode>().Select(node => node.InnerText));
 	}
 
-	internal static string Node(string id, string nodeValue, string validator, string yes = "<Yes type='GOTO'>yes</Yes>", string no = "<No type='GOTO'>no</No>",
+	static string Node(string id, string nodeValue, string validator, string yes = "<Yes type='GOTO'>yes</Yes>", string no = "<No type='GOTO'>no</No>",
 		string value = "<Value type='NODEVALUE'/>") =>
 		"<Node id='" + id + "' type='XPATH' tag='" + id + "'><NodeValue>" + nodeValue + "</NodeValue><NodeRule id='r'>" + value + validator + yes + no + "</NodeRule></Node>";
 
