@@ -124,8 +124,11 @@ namespace Node.Lib.Data
 				builder.DataAdapter = adapter;
 				adapter.InsertCommand = builder.GetInsertCommand();
 				adapter.InsertCommand.Transaction = transaction;
-				adapter.UpdateCommand = builder.GetUpdateCommand();
-				adapter.UpdateCommand.Transaction = transaction;
+				if (table.GetChanges(DataRowState.Modified) != null)
+				{
+					adapter.UpdateCommand = builder.GetUpdateCommand();
+					adapter.UpdateCommand.Transaction = transaction;
+				}
 				adapter.Update(table);
 			}
 			finally

@@ -159,4 +159,15 @@ public class XmlDataPopulatorTests
 		Assert.Equal("SUCCESS", Convert(mapping, "<Orders><Order><Id>2</Id><No>B2</No></Order><Order><Id>3</Id><No>A1</No></Order></Orders>"));
 		Assert.Equal("1,A1,old,;2,B2,,", Db.Rows("select * from orders order by id"));
 	}
+
+	[Fact]
+	public void InsertGoesIntoATableWithoutPrimaryKey()
+	{
+		Db.Run("drop table if exists logx", "create table logx (a int, b varchar(10))");
+		string mapping = Mapping(@"<Mapping type='INSERT'><RootXPath>/Log/Entry</RootXPath><SQL>select * from logx where 1 = 0</SQL>
+			<Map><Value>a</Value><Element>A</Element></Map><Map><Value>b</Value><Element type='InstanceKey'>src</Element></Map></Mapping>");
+		Assert.Equal("SUCCESS", Convert(mapping, "<Log><Entry><A>1</A></Entry><Entry><A>2</A></Entry></Log>"));
+		Assert.Equal("1,feed;2,feed", Db.Rows("select * from logx order by a"));
+	}
+
 }
