@@ -132,7 +132,9 @@ namespace Node.Xml
 			
 				XmlDocument xmlMapper = new XmlDocument();
 				xmlMapper.LoadXml(mapper);
-				Initialize(xmlMapper);
+				status = Initialize(xmlMapper);
+				if (!status.Equals(SUCCESS))
+					return status;
 
 				db.BeginTransaction();
 				XmlNodeList list = xmlMapper.SelectNodes("/MappingScript/Mapping");

@@ -170,4 +170,12 @@ public class XmlDataPopulatorTests
 		Assert.Equal("1,feed;2,feed", Db.Rows("select * from logx order by a"));
 	}
 
+	[Fact]
+	public void DataSourceWithoutProviderNameIsReportedAndWritesNothing()
+	{
+		string mapping = @"<MappingScript><DataSource><Value>{0}</Value></DataSource><Mapping type='INSERT'><RootXPath>/Order</RootXPath>
+			<SQL>select * from orders where 1 = 0</SQL><Map><Value>id</Value><Element type='Constant'>2</Element></Map></Mapping></MappingScript>";
+		Assert.Equal("No DataSource Name Found", Convert(mapping, "<Order/>"));
+		Assert.Equal("1,A1,old,", Db.Rows("select * from orders"));
+	}
 }
