@@ -303,7 +303,7 @@ namespace Node.Xml
 					proxy.Address = new Uri(server);
 					proxy.BypassProxyOnLocal = true;
 					proxy.Credentials = new NetworkCredential(user, password);
-					WebRequest.DefaultWebProxy = proxy;
+					resolver.Proxy = proxy;
 					resolver.Credentials = System.Net.CredentialCache.DefaultCredentials;
 				}
 				else if(user != null && password != null && !bProxy)

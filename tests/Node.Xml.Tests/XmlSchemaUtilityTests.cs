@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
@@ -52,27 +53,44 @@ public class XmlSchemaUtilityTests
 		Assert.Contains("\n    <xs:simpleType name=\"Status\">", text.Replace("\r", ""));
 	}
 
+	/// <summary>
+	/// Serves the schema on 127.0.0.1: directly, and as a proxy for http://schemas.test/,
+	/// which answers 407 until the Basic credentials pu:pp come.
+	/// </summary>
+	static int ServeSchema()
+	{
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		string credentials = "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("pu:pp"));
+		Task.Run(() =>
+		{
+			while (true)
+			{
+				using TcpClient client = listener.AcceptTcpClient();
+				using StreamReader reader = new StreamReader(client.GetStream());
+				string request = reader.ReadLine(), line;
+				bool authorized = false;
+				while (!string.IsNullOrEmpty(line = reader.ReadLine()))
+					authorized |= line == credentials;
+				string response = request.Contains(" http://schemas.test/") && !authorized
+					? "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"p\"\r\nContent-Length: 0\r\n"
+					: "HTTP/1.1 200 OK\r\nContent-Length: " + Order.Length + "\r\n";
+				byte[] bytes = Encoding.ASCII.GetBytes(response + "Connection: close\r\n\r\n" + (response.Contains("200") ? Order : ""));
+				client.GetStream().Write(bytes, 0, bytes.Length);
+			}
+		});
+		return ((IPEndPoint)listener.LocalEndpoint).Port;
+	}
+
 	[Fact]
 	public void SchemaIsLoadedFromAUrlWithCredentialsOrThroughAProxy()
 	{
-		using HttpListener listener = new HttpListener();
-		int port = new Random().Next(20000, 60000);
-		listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-		listener.Start();
-		Task.Run(() =>
-		{
-			while (listener.IsListening)
-			{
-				HttpListenerContext context = listener.GetContext();
-				byte[] body = Encoding.UTF8.GetBytes(Order);
-				context.Response.OutputStream.Write(body, 0, body.Length);
-				context.Response.Close();
-			}
-		});
 		XmlSchemaUtility utility = new XmlSchemaUtility();
-		string url = "http://127.0.0.1:" + port + "/order.xsd";
+		string server = "http://127.0.0.1:" + ServeSchema();
+		string url = server + "/order.xsd";
 		Assert.True(utility.GetXmlSchema(url, null, "user", "secret", false).Elements.Contains(new XmlQualifiedName("Order")));
-		Assert.Contains("<xs:element name=\"Order\">", utility.GetSchemaString(url, "http://127.0.0.1:1", "user", "secret", true, 2));
+		Assert.Contains("<xs:element name=\"Order\">", utility.GetSchemaString("http://schemas.test/order.xsd", server, "pu", "pp", true, 2));
+		Assert.Contains("407", Assert.Throws<XmlExceptionHandler>(() => utility.GetXmlSchema("http://schemas.test/order.xsd", server, "pu", "wrong")).Message);
 		Assert.True(utility.SchemaValidation(Instance(" xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance' xsi:noNamespaceSchemaLocation='" + url + "'", "2")),
 			utility.ValidationMessage);
 	}
