@@ -127,19 +127,20 @@ namespace Node.Xml
 		///	</summary>
 		///	
 		///	<param name="readers">XmlTextReader could be a stream or other input</param> 
+		///	<param name="resolver">Loads the included and imported schemas; an XmlUrlResolver if null</param> 
 		///		  
 		///	<returns>XmlSchema[] result </returns> 
-		public XmlSchema[] GetSchemas(XmlTextReader[] readers)
+		public XmlSchema[] GetSchemas(XmlTextReader[] readers, XmlResolver resolver = null)
 		{
 			try
 			{			
 				int count = 0;
 				validationMessage = new StringBuilder();
-				XmlSchema[] xsds = new XmlSchema[readers.Length];
 			
 				//Create XmlSchemaSet namespace table
 				XmlNameTable localTable = new NameTable();
 				XmlSchemaSet schemaSet = new XmlSchemaSet(localTable);
+				schemaSet.XmlResolver = resolver ?? new XmlUrlResolver();
 				schemaSet.ValidationEventHandler += new ValidationEventHandler( this.ValidationCallback); 
 			
 				//Add each schema to the set
@@ -148,6 +149,7 @@ namespace Node.Xml
 					schemaSet.Add( null, reader );
 				}
 				schemaSet.Compile();
+				XmlSchema[] xsds = new XmlSchema[schemaSet.Schemas().Count];
 			
 				//The schemaSet.Schemas returns a collection of
 				//schemas in namespace table
@@ -314,7 +316,7 @@ namespace Node.Xml
 				//Create xmlreader and reader
 				reader = new XmlTextReader(url.OriginalString);
 				reader.XmlResolver = resolver;
-				return GetSchemas(new XmlTextReader[]{reader})[0];
+				return GetSchemas(new XmlTextReader[]{reader}, resolver)[0];
 			}
 			catch(Exception e)
 			{

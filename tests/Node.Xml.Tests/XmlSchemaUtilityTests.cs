@@ -96,6 +96,24 @@ public class XmlSchemaUtilityTests
 	}
 
 	[Fact]
+	public void IncludedAndImportedSchemasAreLoadedBesideTheSchemaFile()
+	{
+		string folder = Directory.CreateTempSubdirectory().FullName;
+		const string Head = "<xs:schema xmlns:xs='http://www.w3.org/2001/XMLSchema' elementFormDefault='qualified' ";
+		File.WriteAllText(Path.Combine(folder, "a.xsd"), Head + @"targetNamespace='urn:a' xmlns='urn:a' xmlns:b='urn:b'>
+ <xs:include schemaLocation='d.xsd'/><xs:import namespace='urn:b' schemaLocation='b.xsd'/>
+ <xs:element name='Root'><xs:complexType><xs:sequence><xs:element name='C' type='T'/><xs:element ref='b:B'/></xs:sequence></xs:complexType></xs:element></xs:schema>");
+		File.WriteAllText(Path.Combine(folder, "d.xsd"), Head + "targetNamespace='urn:a'><xs:complexType name='T'><xs:sequence><xs:element name='D' type='xs:date'/></xs:sequence></xs:complexType></xs:schema>");
+		File.WriteAllText(Path.Combine(folder, "b.xsd"), Head + "targetNamespace='urn:b'><xs:element name='B' type='xs:int'/></xs:schema>");
+		XmlSchemaUtility utility = new XmlSchemaUtility();
+		XmlSchema schema = utility.GetXmlSchema(Path.Combine(folder, "a.xsd"), null, null, null);
+		Assert.True(utility.SchemaValidation("<Root xmlns='urn:a' xmlns:b='urn:b'><C><D>2020-01-02</D></C><b:B>3</b:B></Root>", schema), utility.ValidationMessage);
+		XmlDocument sample = utility.GenerateXmlInstance(schema);
+		Assert.Equal("2002-12-12", sample.DocumentElement.FirstChild.InnerText);
+		Assert.True(int.TryParse(sample.DocumentElement.LastChild.InnerText, out _), sample.OuterXml);
+	}
+
+	[Fact]
 	public void InstanceIsValidatedAgainstTheSchemaItNames()
 	{
 		XmlSchemaUtility utility = new XmlSchemaUtility();
