@@ -73,9 +73,9 @@ public class XmlSchemaUtilityTests
 				while (!string.IsNullOrEmpty(line = reader.ReadLine()))
 					authorized |= line == credentials;
 				string response = request.Contains(" http://schemas.test/") && !authorized
-					? "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"p\"\r\nContent-Length: 0\r\n"
-					: "HTTP/1.1 200 OK\r\nContent-Length: " + Order.Length + "\r\n";
-				byte[] bytes = Encoding.ASCII.GetBytes(response + "Connection: close\r\n\r\n" + (response.Contains("200") ? Order : ""));
+					? "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"p\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
+					: "HTTP/1.1 200 OK\r\nContent-Length: " + Order.Length + "\r\nConnection: close\r\n\r\n" + Order;
+				byte[] bytes = Encoding.ASCII.GetBytes(response);
 				client.GetStream().Write(bytes, 0, bytes.Length);
 			}
 		});
