@@ -45,13 +45,13 @@ namespace Node.Lib.Data
 
 		#region Query Methods
 		/// <summary>
-		/// Runs a query and returns the first column of its first row.
+		/// Runs a query that takes parameters and returns the first column of its first row.
 		/// </summary>
-		public object ExecuteScalar(string sql)
+		public object ExecuteScalar(string sql, ArrayList parameters)
 		{
 			try
 			{
-				return CreateCommand(sql, null).ExecuteScalar();
+				return CreateCommand(sql, parameters).ExecuteScalar();
 			}
 			finally
 			{

@@ -248,15 +248,16 @@ namespace Node.Xml
             if (type.ToUpper(CultureInfo.CurrentCulture).Trim() == NODE_VALUE)
                 value= nodeValue;
             else if (type.ToUpper(CultureInfo.CurrentCulture).Trim() == XPATH)
-                value= validateNode.SelectSingleNode(valueNode.InnerXml, nsMgr).InnerXml;
+                value= validateNode.SelectSingleNode(valueNode.InnerXml, nsMgr)?.InnerXml;
             else if (type.ToUpper(CultureInfo.CurrentCulture).Trim() == SQL_VALUE)
             {
                 string source = valueNode.GetAttribute("source", string.Empty);
                 DBAdapter adapter=(DBAdapter)htDB[source];
-                string sql = BuildSQL(valueNode.InnerXml,  validateNode);
+                ArrayList parameters = new ArrayList();
+                string sql = BuildSQL(valueNode.InnerXml,  validateNode, parameters);
                 if(sql==null)
                     return null;
-                value = string.Concat(adapter.ExecuteScalar(sql));
+                value = string.Concat(adapter.ExecuteScalar(sql, parameters));
             }
             return value;
         }
@@ -279,12 +280,13 @@ namespace Node.Xml
             {
                 string source = validator.GetAttribute("source", string.Empty);
                 DBAdapter adapter = (DBAdapter)htDB[source];
-                string sql = BuildSQL(validator.Value, validateNode);
+                ArrayList parameters = new ArrayList();
+                string sql = BuildSQL(validator.Value, validateNode, parameters);
                 if (sql != null)
                 {
                         DataTable dt = new DataTable();
                         dt.Locale = CultureInfo.CurrentCulture;
-                        adapter.GetDataTable("DataList", sql, dt);
+                        adapter.GetDataTable("DataList", sql, parameters, dt);
                         foreach (DataRow row in dt.Rows)
                             if (row[0].ToString().ToUpper(CultureInfo.CurrentCulture).Trim() == value.ToUpper(CultureInfo.CurrentCulture).Trim())
                             {
@@ -327,7 +329,7 @@ namespace Node.Xml
             }
             return result;
         }
-        private string BuildSQL(string sql,XPathNavigator validateNode)
+        private string BuildSQL(string sql,XPathNavigator validateNode, ArrayList parameters)
         {
             System.Collections.ArrayList arr = new ArrayList();
             string tempSql = sql;
@@ -349,8 +351,10 @@ namespace Node.Xml
                 XPathNavigator node=validateNode.SelectSingleNode(xpath, nsMgr);
                 if (node == null)
                     return null;
-                else
-                    sql = sql.Replace(XmlUtility.ReplaceByCharacter(@"xpath:$" + xpath + "$"), XmlUtility.ReplaceByCharacter(node.InnerXml).Replace("'", "''"));
+                string placeholder = XmlUtility.ReplaceByCharacter(@"xpath:$" + xpath + "$");
+                string name = "@p" + parameters.Count;
+                parameters.Add(new Parameter(name, XmlUtility.ReplaceByCharacter(node.InnerXml)));
+                sql = sql.Replace("'" + placeholder + "'", name).Replace(placeholder, name);
             }
             return sql;
         }
@@ -359,18 +363,18 @@ namespace Node.Xml
             int num = -1;
             try 
             {
-                int decimlaPlace = 0;
+                long decimlaPlace = 0;
                 if (value.IndexOf(".") == -1)
                 {
-                    while (value.EndsWith("0"))
+                    while (value.EndsWith("0") && value.Length > 1)
                     {
                         value = value.Substring(0, value.Length - 1);
                     }
-                    decimlaPlace = int.Parse(value, CultureInfo.CurrentCulture);
+                    decimlaPlace = long.Parse(value, CultureInfo.CurrentCulture);
                 }
                 else
                 {
-                    decimlaPlace = int.Parse(value.Substring(0, value.IndexOf(".")) + value.Substring(value.IndexOf(".") + 1), CultureInfo.CurrentCulture);
+                    decimlaPlace = long.Parse(value.Substring(0, value.IndexOf(".")) + value.Substring(value.IndexOf(".") + 1), CultureInfo.CurrentCulture);
                 }
                 num = decimlaPlace.ToString().Length;
             }

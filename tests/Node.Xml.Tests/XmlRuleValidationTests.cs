@@ -8,7 +8,7 @@ using Xunit;
 
 public class XmlRuleValidationTests
 {
-	const string Source = "<o:Order xmlns:o='urn:o'><o:Code>AB12</o:Code><o:Amount>12.50</o:Amount>"
+	const string Source = "<o:Order xmlns:o='urn:o'><o:Code>AB12</o:Code><o:Amount>12.50</o:Amount><o:Tax>0</o:Tax>"
 		+ "<o:Line><o:Qty>1</o:Qty></o:Line><o:Line><o:Qty>x</o:Qty></o:Line><o:Line><o:Qty>3</o:Qty></o:Line></o:Order>";
 
 	static XmlRuleValidation Validate(string rules, string source = Source) =>
@@ -41,6 +41,7 @@ public class XmlRuleValidationTests
 	[InlineData("o:Amount", "<Validator type='SigNumLenMax'>4</Validator>", "yes")]
 	[InlineData("o:Amount", "<Validator type='SigNumLenMax'>3</Validator>", "no")]
 	[InlineData("o:Code", "<Validator type='SigNumLenMax'>9</Validator>", "no")]
+	[InlineData("o:Tax", "<Validator type='SigNumLenMax'>1</Validator>", "yes")]
 	[InlineData("o:Code", "<Validator type='NodeExist'/>", "yes")]
 	[InlineData("o:Missing", "<Validator type='NodeExist'/>", "no")]
 	[InlineData(".", "<Validator type='NodeCount' source='o:Line'>g:2,ge:3,l:4,le:3,e:3</Validator>", "yes")]
@@ -50,9 +51,10 @@ public class XmlRuleValidationTests
 	[InlineData(".", "<Validator type='NodeCount' source='o:Line'>l:3</Validator>", "no")]
 	[InlineData(".", "<Validator type='NodeCount' source='o:Line'>le:2</Validator>", "no")]
 	[InlineData(".", "<Validator type='NodeCount' source='o:Line'>e:2</Validator>", "no")]
-	public void ValidatorPassesOrFails(string nodeValue, string validator, string expected)
+	[InlineData("o:Code", "<Validator type='MinLength'>0</Validator>", "no", "<Value type='XPATH'>o:Missing</Value>")]
+	public void ValidatorPassesOrFails(string nodeValue, string validator, string expected, string value = "<Value type='NODEVALUE'/>")
 	{
-		Assert.Equal(expected, Messages(Validate("<ParentNode id='p' root='/o:Order'>" + Node("n", nodeValue, validator) + "</ParentNode>")));
+		Assert.Equal(expected, Messages(Validate("<ParentNode id='p' root='/o:Order'>" + Node("n", nodeValue, validator, value: value) + "</ParentNode>")));
 	}
 
 	[Fact]
@@ -107,7 +109,7 @@ public class XmlRuleValidationTests
 		string rules = "<DBSource><DB name='main' providerName='MySqlConnector' connectionString='" + Db.ConnectionString + "'/></DBSource><ParentNode id='p' root='/o:Order/o:Item'>"
 			+ Node("n1", "o:Code", "<Validator type='RegExp'>^Bolt$</Validator>", value: "<Value type='SQLVALUE' source='main'>select name from product where code = 'xpath:$.$'</Value>")
 			+ Node("n2", "o:Code", "<Validator type='SQLDataList' source='main'>select code from product where name &lt;&gt; 'xpath:$../o:Name$'</Validator>") + "</ParentNode>";
-		Assert.Equal("yes,yes,no,no", Messages(Validate(rules, "<o:Order xmlns:o='urn:o'><o:Item><o:Code>AB12</o:Code><o:Name>it's</o:Name></o:Item>"
+		Assert.Equal("yes,yes,no,no", Messages(Validate(rules, "<o:Order xmlns:o='urn:o'><o:Item><o:Code>AB12</o:Code><o:Name>it's \\</o:Name></o:Item>"
 			+ "<o:Item><o:Code>CD34</o:Code><o:Name>Nut</o:Name></o:Item></o:Order>")));
 	}
 }
