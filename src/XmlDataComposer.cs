@@ -74,7 +74,7 @@ namespace Node.Xml
                 }
 
                 if (count == 1) 
-                    instanceXML = instance.OuterXml.Replace("xmlns=\"\"", "xmlns:xxxyyyzzz=");
+                    instanceXML = instance.OuterXml.Replace("xmlns=\"\"", "xmlns:xxxyyyzzz=\"xxxyyyzzz\"");
 
 
 
@@ -101,7 +101,7 @@ namespace Node.Xml
 				result = xmlResult.OuterXml;
 
                 if (count == 1)
-                    result = result.Replace("xmlns:xxxyyyzzz=", "xmlns=\"\"");
+                    result = result.Replace("xmlns:xxxyyyzzz=\"xxxyyyzzz\"", "xmlns=\"\"");
 			} 
 			else 
 				throw new XmlExceptionHandler("No Mapper Found");
@@ -364,6 +364,7 @@ namespace Node.Xml
                     //msg
                     XmlAttribute replaceKey = sql.Attributes["keys"];
                     string[] replaces = null;
+                    Hashtable shadowed = new Hashtable();
                     if (replaceKey != null)
                     {
                         replaces = replaceKey.Value.Split(',');
@@ -371,7 +372,9 @@ namespace Node.Xml
                         {
                             foreach (string r in replaces)
                             {
-                                hash.Add(r, dataTable.Rows[index][r]);
+                                if (hash.ContainsKey(r))
+                                    shadowed[r] = hash[r];
+                                hash[r] = dataTable.Rows[index][r];
                             }
                         }
                     }
@@ -464,6 +467,8 @@ namespace Node.Xml
                         {
                             hash.Remove(r);
                         }
+                        foreach (DictionaryEntry entry in shadowed)
+                            hash[entry.Key] = entry.Value;
                     }
 
                     lastNode = nodes[nodes.Length - 1];
@@ -478,7 +483,12 @@ namespace Node.Xml
                     }
                 }
 
-
+                //skip the clones inserted after the elements
+                if (dataTable.Rows.Count > 1)
+                {
+                    currentCount += dataTable.Rows.Count - 1;
+                    count += dataTable.Rows.Count - 1;
+                }
                 currentCount++;
             }
         }
@@ -623,21 +633,23 @@ namespace Node.Xml
 				else 
 				{
 					//HANDLE SQL
-					string dataCommand = ParseSQL(sql.InnerText);
+					ArrayList parameters = new ArrayList();
+					string dataCommand = ParseSQL(sql.InnerText, parameters);
 					
 					result = new DataTable();
-					db.GetDataTable("", dataCommand, result);
+					db.GetDataTable("", dataCommand, parameters, result);
 				}
 			} 
 			return result;
 		}
 
         /// <summary>
-        /// ParseSQL - FIND Instance keys and replace them with the actual values provided by the instance
+        /// ParseSQL - FIND Instance keys and replace them with parameters that hold the actual values provided by the instance
         /// </summary>
         /// <param name="configCommand">Sql to be parsed</param>
+        /// <param name="parameters">Receives the parameters of the formatted sql</param>
         /// <returns>formatted sql</returns>
-        private string ParseSQL(string configCommand) 
+        private string ParseSQL(string configCommand, ArrayList parameters) 
 		{
 			string dataCommand = configCommand;
 			int backOffset = -1, placeOffest = 0;
@@ -647,7 +659,7 @@ namespace Node.Xml
 			{
 
 				placeOffest = dataCommand.IndexOf("@", placeOffest);
-				if (placeOffest >= backOffset + 1)
+				if (placeOffest >= 0)
 				{
 					backOffset = dataCommand.IndexOf("@", placeOffest + 1);
 					if (backOffset >= placeOffest + 1)
@@ -655,16 +667,18 @@ namespace Node.Xml
 						key = dataCommand.Substring(placeOffest + 1, backOffset-placeOffest-1);
 						string val = null;
 						if (hash.Contains(key))
-							val = (hash[key] + "").Replace("'", "''");
+							val = hash[key] + "";
 						else if (instanceKeys.Contains(key))
-							val = (instanceKeys[key] + "").Replace("'", "''");
+							val = instanceKeys[key] + "";
 
 						
 						if (val != null) 
 						{
-							dataCommand = dataCommand.Replace("@" + key + "@",val);
-							backOffset -= key.Length + 2 - val.Length;
+							string name = "@p" + parameters.Count;
+							parameters.Add(new Parameter(name, val));
+							dataCommand = dataCommand.Replace("'@" + key + "@'", name).Replace("@" + key + "@", name);
 						}
+						placeOffest++;
 					}
 					else
 						break;
@@ -1175,7 +1189,7 @@ namespace Node.Xml
 			result = false;
 			if (val != null && !val.Equals(""))
 			{
-				if (obj.Equals(val))
+				if (obj.ToString().Equals(val))
 					result = true;
 			} 
 			else 

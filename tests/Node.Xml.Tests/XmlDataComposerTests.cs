@@ -36,7 +36,7 @@ public class XmlDataComposerTests
 				@"<Mapping><Element><Name>Customers/Customer</Name></Element><SQL keys='id'>select id, name from customer where id &lt; 3 order by id</SQL>
 				<Map><Element>@id</Element><Value>id</Value></Map><Map><Element>Name</Element><Value>name</Value></Map>
 				<Mapping><Element><Name>Order</Name></Element><SQL storedProcedure='orders_of'><Parameter name='p_customer' type='integer'>@id@</Parameter></SQL>
-				<Map><Element>Total</Element><Value>total</Value></Map></Mapping></Mapping>"));
+				<Map><Element>Total</Element><Value>total</Value></Map></Mapping></Mapping>", "<Variable><Key name='id'>9</Key></Variable>"));
 	}
 
 	[Fact]
@@ -55,9 +55,9 @@ public class XmlDataComposerTests
 	public void ConditionalKeepsTheBranchThatHoldsAndDropsTheOthers()
 	{
 		Assert.Equal("<r><C><Gold>Ann</Gold></C><C><Silver>Bob</Silver></C><C><Plain>Cy</Plain></C></r>",
-			Generate("<r><C><Gold/><Silver/><Plain/></C></r>", @"<Mapping><Element><Name>r/C</Name></Element><SQL>select name, status from customer order by id</SQL>
+			Generate("<r><C><Gold/><Silver/><Plain/></C></r>", @"<Mapping><Element><Name>r/C</Name></Element><SQL>select id, name, status from customer order by id</SQL>
 				<Conditional><if><Column value='gold'>status</Column><Map><Element>Gold</Element><Value>name</Value></Map><Drop>Gold</Drop></if>
-				<elseif id='s'><Column value='silver'>status</Column><Map><Element>Silver</Element><Value>name</Value></Map><Drop>Silver</Drop></elseif>
+				<elseif id='s'><Column value='2'>id</Column><Map><Element>Silver</Element><Value>name</Value></Map><Drop>Silver</Drop></elseif>
 				<else><Map><Element>Plain</Element><Value>name</Value></Map><Drop>Plain</Drop></else></Conditional></Mapping>"));
 	}
 
@@ -88,8 +88,8 @@ public class XmlDataComposerTests
 	[Fact]
 	public void MetaDataNamespacesReachTheTemplate()
 	{
-		Assert.Equal("<Customers xmlns=\"urn:c\" xmlns:x=\"urn:x\"><Customer><x:Name>Ann</x:Name></Customer></Customers>",
-			Generate("<Customers xmlns='urn:c' xmlns:x='urn:x'><Customer><x:Name/></Customer></Customers>", @"<Mapping><Element><Name>c:Customers/c:Customer</Name></Element>
+		Assert.Equal("<Customers xmlns=\"urn:c\" xmlns:x=\"urn:x\"><Customer><x:Name>Ann</x:Name><Note xmlns=\"\" /></Customer></Customers>",
+			Generate("<Customers xmlns='urn:c' xmlns:x='urn:x'><Customer><x:Name/><Note xmlns=''/></Customer></Customers>", @"<Mapping><Element><Name>c:Customers/c:Customer</Name></Element>
 				<SQL>select name from customer where id = 1</SQL><Map><Element>x:Name</Element><Value>name</Value></Map></Mapping>",
 				"<MetaData><Namespaces><NameValues><Name>c</Name><Value>urn:c</Value></NameValues></Namespaces></MetaData>"));
 	}
@@ -98,12 +98,12 @@ public class XmlDataComposerTests
 	public void KeysAndDatabaseCanBeHandedIn()
 	{
 		XmlDocument instance = new XmlDocument();
-		instance.LoadXml("<r><C><Id>2</Id><Name/></C></r>");
+		instance.LoadXml("<r><C><Id>2</Id><Name/></C><C><Id>1</Id><Name/></C></r>");
 		XmlDataComposer composer = new XmlDataComposer(@"<MappingScript><Mapping><Element><Name>r/C</Name></Element><InstanceKeys><Key name='cid'>Id</Key></InstanceKeys>
-			<SQL>select name from customer where id = @cid@ and status = '@status@'</SQL><Map><Element>Name</Element><Value>name</Value></Map></Mapping></MappingScript>", instance);
+			<SQL>select name from customer where name &lt;&gt; 'x@y' and id &lt;= @cid@ and status &lt;&gt; '@status@' order by id</SQL><Map><Element>Name</Element><Value>name</Value></Map></Mapping></MappingScript>", instance);
 		composer.DB = Db.Adapter();
-		composer.KeyValues = new Hashtable { { "status", "silver" } };
-		Assert.Equal("<r><C><Id>2</Id><Name>Bob</Name></C></r>", composer.Generate());
+		composer.KeyValues = new Hashtable { { "status", "a\\" } };
+		Assert.Equal("<r><C><Id>2</Id><Name>Ann</Name></C><C><Id>2</Id><Name>Bob</Name></C><C><Id>1</Id><Name>Ann</Name></C></r>", composer.Generate());
 	}
 
 	[Fact]
