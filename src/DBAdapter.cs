@@ -14,6 +14,7 @@ namespace Node.Lib.Data
 	{
 		#region Private Instance Variables
 		private const string SELECT_COMMAND = "SelectCommand";
+		private const string SELECT_PARAMETERS = "SelectParameters";
 
 		private DbProviderFactory factory;
 		private string connectionString;
@@ -68,8 +69,8 @@ namespace Node.Lib.Data
 		}
 
 		/// <summary>
-		/// Fills the table with the rows of a query that takes parameters. The query is kept
-		/// with the table, so that UpdateDataTable can write the table back.
+		/// Fills the table with the rows of a query that takes parameters. The query and its
+		/// parameters are kept with the table, so that UpdateDataTable can write the table back.
 		/// </summary>
 		public void GetDataTable(string tableName, string sql, ArrayList parameters, DataTable table)
 		{
@@ -81,6 +82,7 @@ namespace Node.Lib.Data
 				adapter.SelectCommand = CreateCommand(sql, parameters);
 				adapter.Fill(table);
 				table.ExtendedProperties[SELECT_COMMAND] = sql;
+				table.ExtendedProperties[SELECT_PARAMETERS] = parameters;
 			}
 			finally
 			{
@@ -119,7 +121,7 @@ namespace Node.Lib.Data
 			try
 			{
 				DbDataAdapter adapter = factory.CreateDataAdapter();
-				adapter.SelectCommand = CreateCommand((string)table.ExtendedProperties[SELECT_COMMAND], null);
+				adapter.SelectCommand = CreateCommand((string)table.ExtendedProperties[SELECT_COMMAND], (ArrayList)table.ExtendedProperties[SELECT_PARAMETERS]);
 				DbCommandBuilder builder = factory.CreateCommandBuilder();
 				builder.DataAdapter = adapter;
 				adapter.InsertCommand = builder.GetInsertCommand();

@@ -462,7 +462,7 @@ namespace Node.Xml
 							}
 							foreach (XmlNode mappingChild in mappingChildren) 
 							{
-								XmlAttribute onlyInsert = mappingChild.Attributes["onlyInsert"];							
+								XmlAttribute onlyInsert = mappingChild.Attributes?["onlyInsert"];							
 								switch (mappingChild.Name) 
 								{
 									case "Map":
@@ -680,13 +680,14 @@ namespace Node.Xml
 			{
 				XmlNode replaceWithNull = sql.Attributes["replaceWithNull"];
 				bool nullValues = (replaceWithNull != null && replaceWithNull.Value.Equals("true"))?true:false;
-				string parsedSQL = ParseSQL(sql.InnerText, nullValues);
+				ArrayList parameters = new ArrayList();
+				string parsedSQL = ParseSQL(sql.InnerText, nullValues, parameters);
 				result = new DataTable();
 				result.Locale = CultureInfo.CurrentCulture;
 				if (sql.Attributes["table"] != null)
-					db.GetDataTable(sql.Attributes["table"].Value, parsedSQL, result);
+					db.GetDataTable(sql.Attributes["table"].Value, parsedSQL, parameters, result);
 				else
-					db.GetDataTable("", parsedSQL, result);
+					db.GetDataTable("", parsedSQL, parameters, result);
 			}
 			return result;
 		}
@@ -697,8 +698,9 @@ namespace Node.Xml
 		///</summary>
 		///<param name="configCommand">String Sql statement containing proper values to be parsed.</param>
 		///<param name="replaceWithNull">Determines whether we need to go and replace key values phrases with a Null value</param>
+		///<param name="parameters">Receives the parameters that hold the key values of the SQL statement.</param>
 		///<returns>String containing the actual SQL statement to be performed after the parse.</returns>
-		private string ParseSQL(string configCommand, bool replaceWithNull) 
+		private string ParseSQL(string configCommand, bool replaceWithNull, ArrayList parameters) 
 		{
 			string sqlCommand = configCommand;
 			// Configuration constants variables used to loop through the command string 
@@ -734,14 +736,10 @@ namespace Node.Xml
 								identity = dbKeys[keyValue] + "";
 							if (identity != null) 
 							{
-								int quoteLoc = identity.IndexOf("'");
-								while (quoteLoc >= 0) 
-								{
-									identity = identity.Insert(quoteLoc, "'");
-									quoteLoc += 2;
-									quoteLoc = identity.IndexOf("'", quoteLoc);
-								}
-								sqlCommand = sqlCommand.Replace("@" + key + "@", identity);
+								string name = "@p" + parameters.Count;
+								parameters.Add(new Parameter(name, identity));
+								sqlCommand = sqlCommand.Replace("'@" + key + "@'", name).Replace("@" + key + "@", name);
+								endIdx = startIdx;
 							}
 							else 
 							{
@@ -812,7 +810,7 @@ namespace Node.Xml
 			do 
 			{			
 				startIdx = sqlCommand.IndexOf("@", startIdx);
-				if(startIdx >= endIdx + 1) 
+				if(startIdx >= 0) 
 				{
 					endIdx = sqlCommand.IndexOf("@", startIdx + 1);
 					if (endIdx >= startIdx + 1) 
@@ -826,8 +824,10 @@ namespace Node.Xml
 						if (identity != null) 
 						{
 							sqlCommand = sqlCommand.Replace("@" + keyValue + "@", identity);
+							startIdx += identity.Length - 1;
 						}
 					}
+					startIdx++;
 				}
 			}
 			while (startIdx >= 0 && startIdx < sqlCommand.Length); // End loop
@@ -974,7 +974,7 @@ namespace Node.Xml
 			if (sourceType != null && sourceType.Value.Equals("DB")) 
 			{
 				object tempDate = dr[addDateSource.InnerText];
-				if (tempDate != null) 
+				if (tempDate != null && !tempDate.Equals(DBNull.Value)) 
 				{
 					sourceDate = (DateTime)tempDate;
 					foundSourceDate = true;
@@ -1101,6 +1101,7 @@ namespace Node.Xml
 				XmlNodeList elseIfs = conditional.SelectNodes("elseif");
 				foreach (XmlNode elseIfNode in elseIfs) 
 				{			
+					if (set) break;
 					string type = "or";
 					XmlAttribute elseIfAttribute = elseIfNode.Attributes["type"];
 					if (elseIfAttribute != null) 
@@ -1213,7 +1214,7 @@ namespace Node.Xml
 					object value = GetValue(element);
 					if (value != null) 
 					{
-						if (dbValue.Equals(value)) meetsConditional = true;
+						if (dbValue.ToString().Equals(value.ToString())) meetsConditional = true;
 					}
 					else 
 					{
@@ -1325,12 +1326,15 @@ namespace Node.Xml
 							dbad.CommitTransaction();
 							seqNum = lastNum + 1;
 						}
+						else
+							throw new XmlExceptionHandler("No row in " + tableName + " for " + table + "." + column);
 					}
 				}
 			} 
 			catch (Exception) 
 			{
 				dbad.RollbackTransaction();
+				throw;
 			}
 			return seqNum;
 		}

@@ -6,7 +6,7 @@ using Xunit;
 public class XmlDataPopulatorTests
 {
 	const string Orders = "<Orders><Order><No>A1</No><Customer>Ann</Customer><Line no='1'><Qty>5</Qty></Line></Order>"
-		+ "<Order><No>B2</No><Customer>Bob</Customer><Line no='1'><Qty>7</Qty></Line><Line no='2'><Qty>{0}</Qty></Line></Order></Orders>";
+		+ "<Order><No>B2\\</No><Customer>Bob</Customer><Line no='1'><Qty>7</Qty></Line><Line no='2'><Qty>{0}</Qty></Line></Order></Orders>";
 
 	const string OrderMapping = @"<MappingScript>
  <DataSource providerName='MySqlConnector'><Value>{0}</Value></DataSource>
@@ -57,17 +57,21 @@ public class XmlDataPopulatorTests
 	public void RecordsUpdateOrInsertRowsAndChildRowsAreNumbered()
 	{
 		Assert.Equal("SUCCESS", Convert(OrderMapping, string.Format(Orders, 8)));
-		Assert.Equal("1,A1,Ann,;11,B2,Bob,", Db.Rows("select * from orders order by id"));
+		Assert.Equal("1,A1,Ann,;11,B2\\,Bob,", Db.Rows("select * from orders order by id"));
 		Assert.Equal("101,1,1,5;102,11,1,7;103,11,2,8", Db.Rows("select * from order_line order by id"));
 		Assert.Equal("orders,id,11;order_line,id,103", Db.Rows("select * from key_counter"));
 	}
 
-	[Fact]
-	public void FailedConvertLeavesNoRowAndReturnsTheError()
+	[Theory]
+	[InlineData("eight", "qty")]
+	[InlineData("8", "gone", "last_used</", "gone</")]
+	[InlineData("8", "key_counter for order_lines.id", "<Table>order_line<", "<Table>order_lines<")]
+	[InlineData("8", "'@qty@'", "<Value>qty<", "<Value>@qty@<")]
+	public void FailedConvertLeavesNoRowAndReturnsTheError(string qty, string error, string from = "{0}", string to = "{0}")
 	{
-		string status = Convert(OrderMapping, string.Format(Orders, "eight"));
+		string status = Convert(OrderMapping.Replace(from, to), string.Format(Orders, qty));
 		Assert.NotEqual("SUCCESS", status);
-		Assert.Contains("qty", status);
+		Assert.Contains(error, status);
 		Assert.Equal("1,A1,old,", Db.Rows("select * from orders"));
 		Assert.Equal("", Db.Rows("select * from order_line"));
 		Assert.Equal("orders,id,10;order_line,id,100", Db.Rows("select * from key_counter"));
@@ -77,10 +81,10 @@ public class XmlDataPopulatorTests
 	public void KeysAndDatabaseSetBeforeConvertReachTheMapping()
 	{
 		XmlDataPopulator populator = new XmlDataPopulator(@"<MappingScript><Mapping type='UPDATE'><RootXPath>/Order</RootXPath>
-			<SQL>select * from orders where order_no = '@no@'</SQL><Map><Value>customer</Value><Element type='InstanceKey'>who</Element></Map></Mapping></MappingScript>",
+			<SQL>select * from orders where (order_no, id) = ('@order_no@', '@id@')</SQL><Map><Value>customer</Value><Element type='InstanceKey'>who</Element></Map></Mapping></MappingScript>",
 			Document("<Order/>"));
 		populator.DB = Db.Adapter();
-		Hashtable keys = new Hashtable { { "no", "A1" }, { "who", "Kim" } };
+		Hashtable keys = new Hashtable { { "order_no", "A1" }, { "id", 1 }, { "who", "Kim" } };
 		populator.SetKeyValuePairs(keys);
 		Assert.Equal("SUCCESS", populator.Convert());
 		Assert.Equal("1,A1,Kim,", Db.Rows("select * from orders"));
@@ -101,14 +105,15 @@ public class XmlDataPopulatorTests
 			<Map><Value>name</Value><Element>First</Element></Map>
 			<Map concat=' '><Value>name</Value><Element>Last</Element></Map>
 			<Map><Value>made</Value><Element type='Date'>Made</Element></Map>
-			<Map><Value>due</Value><Element type='Complex'><AddDate><Source>Made</Source><Add type='Days'>3</Add><Add type='Months'>1</Add></AddDate></Element></Map>
+			<Map><Value>due</Value><Element type='Complex'><AddDate><Source type='DB'>made</Source><Add type='Days'>3</Add><Add type='Months'>1</Add></AddDate></Element></Map>
 			<Map><Value>src</Value><Element type='InstanceKey'>src</Element></Map>
-			<Conditional><if><Element value='a'>Kind</Element><Map><Value>kind</Value><Element type='Constant'>A</Element></Map></if>
+			<Conditional><if><Element type='DB' value='3'>id</Element><Element value='a'>Kind</Element><Map><Value>kind</Value><Element type='Constant'>A</Element></Map></if>
 			<elseif><Element value='b'>Kind</Element><Map><Value>kind</Value><Element type='Constant'>B</Element></Map></elseif>
+			<elseif><Element value='b'>Kind</Element><Map><Value>kind</Value><Element type='Constant'>D</Element></Map></elseif>
 			<else><Map><Value>kind</Value><Element type='Constant'>C</Element></Map></else></Conditional></Mapping>");
 		Assert.Equal("SUCCESS", Convert(mapping, "<Items><Item><Id>1</Id><Code>K1</Code><First>Ann</First><Last>Smith</Last><Made>2020-01-02</Made><Kind>a</Kind></Item>"
 			+ "<Item><Id>2</Id><Code>L2</Code><Last>Lee</Last><Kind>b</Kind></Item><Item><Id>3</Id><Code>M3</Code><Kind>z</Kind></Item></Items>"));
-		Assert.Equal("1,K,Ann Smith,A,2020-01-02 00:00:00,2020-02-05 00:00:00,feed;2,L,Lee,B,,,feed;3,M,,C,,,feed",
+		Assert.Equal("1,K,Ann Smith,A,2020-01-02 00:00:00,2020-02-05 00:00:00,feed;2,L,Lee,B,,,feed;3,M,,A,,,feed",
 			Db.Rows("select id, code, name, kind, cast(made as char), cast(due as char), src from item order by id"));
 	}
 
@@ -117,7 +122,7 @@ public class XmlDataPopulatorTests
 	{
 		string mapping = Mapping(@"<Mapping type='INSERT,UPDATE'><RootXPath>/Orders/Order</RootXPath><InstanceKeys><Key name='no'>No</Key></InstanceKeys>
 			<SQL keys='id'>select id from orders where order_no = '@no@'</SQL>
-			<UpdateSQL>select * from orders where id = @id@</UpdateSQL><InsertSQL>select * from orders where 1 = 0</InsertSQL>
+			<UpdateSQL>select * from orders where id = @id@</UpdateSQL><!-- the row of the order --><InsertSQL>select * from orders where 1 = 0</InsertSQL>
 			<Map onlyInsert='true'><Value>id</Value><Element>Id</Element></Map><Map onlyInsert='true'><Value>order_no</Value><Element>No</Element></Map>
 			<Map><Value>customer</Value><Element>Customer</Element></Map><Map onlyInsert='true'><Value>note</Value><Element type='Constant'>new</Element></Map></Mapping>");
 		Assert.Equal("SUCCESS", Convert(mapping, "<Orders><Order><Id>5</Id><No>A1</No><Customer>Ann</Customer></Order><Order><Id>2</Id><No>B2</No><Customer>Bob</Customer></Order></Orders>"));
