@@ -314,9 +314,11 @@ namespace Node.Xml
 				}
 
 				//Create xmlreader and reader
-				reader = new XmlTextReader(url.OriginalString);
-				reader.XmlResolver = resolver;
-				return GetSchemas(new XmlTextReader[]{reader}, resolver)[0];
+				using (reader = new XmlTextReader(url.OriginalString))
+				{
+					reader.XmlResolver = resolver;
+					return GetSchemas(new XmlTextReader[]{reader}, resolver)[0];
+				}
 			}
 			catch(Exception e)
 			{
@@ -441,10 +443,11 @@ namespace Node.Xml
 			{
 				xmlSchema = xmlSchemaObject;
 
-				//Elements
+				//The first element is the root of the sample
 				foreach (XmlSchemaElement element in xmlSchema.Elements.Values)
 				{
 					WriteSampleElement(element);
+					break;
 				}	
 				
 				//Convert StringBuilder to XmlDocument
@@ -705,7 +708,7 @@ namespace Node.Xml
 				else if(type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_FLOAT ||
 						type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_DECIMAL ||
 						type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_DOUBLE)
-					xmlWriter.WriteString(((float)random.Next(RANDOM_VALUE) / (float) random.Next(RANDOM_LOWER, RANDOM_UPPER)).ToString("#.00",CultureInfo.CurrentCulture));
+					xmlWriter.WriteString(((float)random.Next(RANDOM_VALUE) / (float) random.Next(RANDOM_LOWER, RANDOM_UPPER)).ToString("#.00",CultureInfo.InvariantCulture));
 				else if(type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_QNAME)
 					xmlWriter.WriteString(QUALIFIED_NAME_VALUE + random.Next(RANDOM_VALUE).ToString(CultureInfo.CurrentCulture));
 				else if(type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_DATE)
@@ -787,10 +790,12 @@ namespace Node.Xml
 				else if (obj is XmlSchemaMaxInclusiveFacet)
 				{
 					xmlWriter.WriteString(((XmlSchemaMaxInclusiveFacet)obj).Value);
+					break;
 				}
 				else if (obj is XmlSchemaMaxExclusiveFacet)
 				{
 					xmlWriter.WriteString(((XmlSchemaMaxExclusiveFacet)obj).Value);
+					break;
 				}
 				else if (obj is XmlSchemaMinLengthFacet)
 				{
@@ -799,10 +804,12 @@ namespace Node.Xml
 				else if (obj is XmlSchemaMinInclusiveFacet)
 				{
 					xmlWriter.WriteString(((XmlSchemaMinInclusiveFacet)obj).Value);
+					break;
 				}
 				else if (obj is XmlSchemaMinExclusiveFacet)
 				{
 					xmlWriter.WriteString(((XmlSchemaMinExclusiveFacet)obj).Value);
+					break;
 				}
 				else if (obj is XmlSchemaFractionDigitsFacet)
 				{
@@ -849,7 +856,7 @@ namespace Node.Xml
 				if(tempBack.Length > 0 && tempBack.Substring(0, 1) == "{")
 				{
 					int tempIndex2 = tempBack.IndexOf("}");
-					int tempCount = Convert.ToInt32(tempBack.Substring(1, tempIndex2 - 1), CultureInfo.CurrentCulture);
+					int tempCount = Convert.ToInt32(tempBack.Substring(1, tempIndex2 - 1).Split(',')[0], CultureInfo.CurrentCulture);
 					for(int i=0; i<tempCount; i++)
 					{
 						tempFront += "1";
@@ -871,7 +878,7 @@ namespace Node.Xml
 				if(tempBack.Length > 0 && tempBack.Substring(0, 1) == "{")
 				{
 					int tempIndex2 = tempBack.IndexOf("}");
-					int tempCount = Convert.ToInt32(tempBack.Substring(1, tempIndex2 - 1), CultureInfo.CurrentCulture);
+					int tempCount = Convert.ToInt32(tempBack.Substring(1, tempIndex2 - 1).Split(',')[0], CultureInfo.CurrentCulture);
 					for(int i=0; i<tempCount; i++)
 					{
 						tempFront += "A";

@@ -158,6 +158,24 @@ public class XmlSchemaUtilityTests
 		foreach (XmlNode node in sample.SelectNodes("//*[not(*)] | //@*"))
 			Assert.NotEqual("", node.InnerText);
 		Assert.True(utility.SchemaValidation(sample.OuterXml, Order), utility.ValidationMessage);
+
+		const string Ranges = @"<xs:schema xmlns:xs='http://www.w3.org/2001/XMLSchema'><xs:element name='R'><xs:complexType><xs:sequence>
+ <xs:element name='N'><xs:simpleType><xs:restriction base='xs:int'><xs:minInclusive value='1'/><xs:maxInclusive value='10'/></xs:restriction></xs:simpleType></xs:element>
+ <xs:element name='P'><xs:simpleType><xs:restriction base='xs:string'><xs:pattern value='[0-9]{2,4}'/></xs:restriction></xs:simpleType></xs:element>
+ <xs:element name='D' type='xs:decimal'/></xs:sequence></xs:complexType></xs:element><xs:element name='Other' type='xs:string'/></xs:schema>";
+		System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+		System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+		try
+		{
+			sample = utility.GenerateXmlInstance(Ranges);
+		}
+		finally
+		{
+			System.Globalization.CultureInfo.CurrentCulture = culture;
+		}
+		Assert.Equal("1", sample.SelectSingleNode("/R/N").InnerText);
+		Assert.Equal("11", sample.SelectSingleNode("/R/P").InnerText);
+		Assert.True(utility.SchemaValidation(sample.OuterXml, Ranges), utility.ValidationMessage);
 	}
 
 	[Fact]
