@@ -126,7 +126,7 @@ namespace Node.Xml
 			{
 				// Clone the instance just in case we are going to modify it
 				// NOTE: This works around an XPath problem with default namespaces.
-				string clonedInstance = xmlInstance.OuterXml.Replace("xmlns=", "xmlns:xxxyyyzzz=");
+				string clonedInstance = xmlInstance.OuterXml.Replace(" xmlns=\"\"", "").Replace("xmlns=", "xmlns:xxxyyyzzz=");
 				xmlInstance = new XmlDocument();
 				xmlInstance.LoadXml(clonedInstance);
 			
@@ -264,7 +264,7 @@ namespace Node.Xml
 			foreach (XmlNode key in keys) 
 			{
 				XmlAttribute nameAttribute = key.Attributes["name"];
-				if (nameAttribute != null) 
+				if (nameAttribute != null && !instanceKeys.ContainsKey(nameAttribute.Value)) 
 				{
 					instanceKeys.Add(nameAttribute.Value, key.InnerText);
 				}

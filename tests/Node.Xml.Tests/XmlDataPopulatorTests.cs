@@ -80,7 +80,7 @@ public class XmlDataPopulatorTests
 	[Fact]
 	public void KeysAndDatabaseSetBeforeConvertReachTheMapping()
 	{
-		XmlDataPopulator populator = new XmlDataPopulator(@"<MappingScript><Mapping type='UPDATE'><RootXPath>/Order</RootXPath>
+		XmlDataPopulator populator = new XmlDataPopulator(@"<MappingScript><Variable><Key name='who'>feed</Key></Variable><Mapping type='UPDATE'><RootXPath>/Order</RootXPath>
 			<SQL>select * from orders where (order_no, id) = ('@order_no@', '@id@')</SQL><Map><Value>customer</Value><Element type='InstanceKey'>who</Element></Map></Mapping></MappingScript>",
 			Document("<Order/>"));
 		populator.DB = Db.Adapter();
@@ -171,7 +171,7 @@ public class XmlDataPopulatorTests
 		Db.Run("drop table if exists logx", "create table logx (a int, b varchar(10))");
 		string mapping = Mapping(@"<Mapping type='INSERT'><RootXPath>/Log/Entry</RootXPath><SQL>select * from logx where 1 = 0</SQL>
 			<Map><Value>a</Value><Element>A</Element></Map><Map><Value>b</Value><Element type='InstanceKey'>src</Element></Map></Mapping>");
-		Assert.Equal("SUCCESS", Convert(mapping, "<Log><Entry><A>1</A></Entry><Entry><A>2</A></Entry></Log>"));
+		Assert.Equal("SUCCESS", Convert(mapping, "<Log xmlns='urn:l'><Entry xmlns=''><A>1</A></Entry><Entry xmlns=''><A>2</A></Entry></Log>"));
 		Assert.Equal("1,feed;2,feed", Db.Rows("select * from logx order by a"));
 	}
 
