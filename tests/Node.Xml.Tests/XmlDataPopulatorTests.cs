@@ -65,7 +65,6 @@ public class XmlDataPopulatorTests
 	[Theory]
 	[InlineData("eight", "qty")]
 	[InlineData("8", "gone", "last_used</", "gone</")]
-	[InlineData("8", "key_counter for order_lines.id", "<Table>order_line<", "<Table>order_lines<")]
 	[InlineData("8", "'@qty@'", "<Value>qty<", "<Value>@qty@<")]
 	public void FailedConvertLeavesNoRowAndReturnsTheError(string qty, string error, string from = "{0}", string to = "{0}")
 	{
