@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Data;
 
 namespace Node.Lib.Data
@@ -40,6 +41,20 @@ namespace Node.Lib.Data
 		/// Size of the parameter; zero or less leaves it to the provider.
 		/// </summary>
 		public int Size { get; set; }
+		#endregion
+
+		#region Public Methods
+		/// <summary>
+		/// Puts a new parameter, named @p and its number in the list, in the place of a placeholder of
+		/// the SQL: of the placeholder in single quotes as a whole, and of the bare placeholder.
+		/// </summary>
+		/// <returns>The SQL with the parameter's name in the placeholder's place.</returns>
+		public static string Bind(string sql, string placeholder, object value, ArrayList parameters)
+		{
+			string name = "@p" + parameters.Count;
+			parameters.Add(new Parameter(name, value));
+			return sql.Replace("'" + placeholder + "'", name).Replace(placeholder, name);
+		}
 		#endregion
 	}
 }

@@ -674,9 +674,7 @@ namespace Node.Xml
 						
 						if (val != null) 
 						{
-							string name = "@p" + parameters.Count;
-							parameters.Add(new Parameter(name, val));
-							dataCommand = dataCommand.Replace("'@" + key + "@'", name).Replace("@" + key + "@", name);
+							dataCommand = Parameter.Bind(dataCommand, "@" + key + "@", val, parameters);
 						}
 						placeOffest++;
 					}

@@ -736,9 +736,7 @@ namespace Node.Xml
 								identity = dbKeys[keyValue] + "";
 							if (identity != null) 
 							{
-								string name = "@p" + parameters.Count;
-								parameters.Add(new Parameter(name, identity));
-								sqlCommand = sqlCommand.Replace("'@" + key + "@'", name).Replace("@" + key + "@", name);
+								sqlCommand = Parameter.Bind(sqlCommand, "@" + key + "@", identity, parameters);
 								endIdx = startIdx;
 							}
 							else 

@@ -351,10 +351,7 @@ namespace Node.Xml
                 XPathNavigator node=validateNode.SelectSingleNode(xpath, nsMgr);
                 if (node == null)
                     return null;
-                string placeholder = XmlUtility.ReplaceByCharacter(@"xpath:$" + xpath + "$");
-                string name = "@p" + parameters.Count;
-                parameters.Add(new Parameter(name, XmlUtility.ReplaceByCharacter(node.InnerXml)));
-                sql = sql.Replace("'" + placeholder + "'", name).Replace(placeholder, name);
+                sql = Parameter.Bind(sql, XmlUtility.ReplaceByCharacter(@"xpath:$" + xpath + "$"), XmlUtility.ReplaceByCharacter(node.InnerXml), parameters);
             }
             return sql;
         }
