@@ -182,8 +182,7 @@ namespace Node.Xml
         private Hashtable ValidateNodeRules(XPathNavigator node, XPathNavigator validateNode, int index)
         {
             string strType = node.GetAttribute(TYPE,string.Empty);
-            string strValue = null;
-            strValue = node.SelectSingleNode(".//NodeValue").InnerXml;
+            string strValue = node.SelectSingleNode(".//NodeValue").InnerXml;
             XPathNavigator nav = validateNode.SelectSingleNode(strValue, nsMgr);
             if (strType.ToUpper(CultureInfo.CurrentCulture).Trim() == XPATH)
             {
@@ -298,17 +297,17 @@ namespace Node.Xml
             else if (type == MAX_LENGTH.ToUpper(CultureInfo.CurrentCulture))
             {
                 int len = int.Parse(validator.Value, CultureInfo.CurrentCulture);
-                result = value.Length <= len ? true : false;
+                result = value.Length <= len;
             }
             else if (type == MIN_LENGTH.ToUpper(CultureInfo.CurrentCulture))
             {
                 int len = int.Parse(validator.Value, CultureInfo.CurrentCulture);
-                result = value.Length >= len ? true : false;
+                result = value.Length >= len;
             }
             else if (type == EQUAL_LENGTH.ToUpper(CultureInfo.CurrentCulture))
             {
                 int len = int.Parse(validator.Value, CultureInfo.CurrentCulture);
-                result = value.Length == len ? true : false;
+                result = value.Length == len;
             }
             else if (type == SIG_LENGTH.ToUpper(CultureInfo.CurrentCulture))
             {
@@ -317,7 +316,7 @@ namespace Node.Xml
             }
             else if (type == NODE_EXIST.ToUpper(CultureInfo.CurrentCulture))
             {
-                result = validateNode != null ? true : false;
+                result = validateNode != null;
             }
             else if (type == NODE_COUNT.ToUpper(CultureInfo.CurrentCulture))
             {
@@ -360,20 +359,20 @@ namespace Node.Xml
             int num = -1;
             try 
             {
-                long decimlaPlace = 0;
+                long digits = 0;
                 if (value.IndexOf(".") == -1)
                 {
                     while (value.EndsWith("0") && value.Length > 1)
                     {
                         value = value.Substring(0, value.Length - 1);
                     }
-                    decimlaPlace = long.Parse(value, CultureInfo.CurrentCulture);
+                    digits = long.Parse(value, CultureInfo.CurrentCulture);
                 }
                 else
                 {
-                    decimlaPlace = long.Parse(value.Substring(0, value.IndexOf(".")) + value.Substring(value.IndexOf(".") + 1), CultureInfo.CurrentCulture);
+                    digits = long.Parse(value.Substring(0, value.IndexOf(".")) + value.Substring(value.IndexOf(".") + 1), CultureInfo.CurrentCulture);
                 }
-                num = decimlaPlace.ToString().Length;
+                num = digits.ToString().Length;
             }
             catch { 
                 return false;
@@ -517,12 +516,12 @@ namespace Node.Xml
             {
                 return;
             }
-            XPathNavigator DBSouce = ruleNav.SelectSingleNode(".//DBSource");
-            if (DBSouce == null)
+            XPathNavigator dbSource = ruleNav.SelectSingleNode(".//DBSource");
+            if (dbSource == null)
             {
                 return;
             }
-            XPathNodeIterator dbs = DBSouce.Select(".//DB");
+            XPathNodeIterator dbs = dbSource.Select(".//DB");
             while (dbs.MoveNext())
             {
                 string name = dbs.Current.GetAttribute("name", string.Empty);
