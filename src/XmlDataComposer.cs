@@ -74,7 +74,7 @@ namespace Node.Xml
                 }
 
                 if (count == 1) 
-                    instanceXML = instance.OuterXml.Replace("xmlns=\"\"", "xmlns:xxxyyyzzz=\"xxxyyyzzz\"");
+                    instanceXML = instanceXML.Replace(toFind, "xmlns:xxxyyyzzz=\"xxxyyyzzz\"");
 
 
 
@@ -148,15 +148,15 @@ namespace Node.Xml
         private void InitializeMetaData(XmlNode metaData, XmlDocument result) 
 		{
 			namespaceMgr = XmlUtility.GetNamespaceManager(result);
-			XmlNode namespaceManager = metaData.SelectSingleNode("Namespaces");
+			XmlNode namespacesNode = metaData.SelectSingleNode("Namespaces");
 
-			if (namespaceManager != null) 
+			if (namespacesNode != null) 
 			{
-				XmlNodeList namespaces = namespaceManager.SelectNodes("NameValues");
-				foreach (XmlNode namespaceManage in namespaces)
+				XmlNodeList namespaces = namespacesNode.SelectNodes("NameValues");
+				foreach (XmlNode nameValues in namespaces)
 				{
-					XmlNode name = namespaceManage.SelectSingleNode("Name");
-					XmlNode value = namespaceManage.SelectSingleNode("Value");
+					XmlNode name = nameValues.SelectSingleNode("Name");
+					XmlNode value = nameValues.SelectSingleNode("Value");
 
 					if (name != null && value != null) 
 					{
@@ -173,15 +173,15 @@ namespace Node.Xml
         /// <param name="variables">Variable Nodes</param>
         private void InitializeVariables(XmlNode variables) 
 		{
-			XmlNodeList words = variables.SelectNodes("Key");
+			XmlNodeList keys = variables.SelectNodes("Key");
 			
-			foreach(XmlNode word in words)
+			foreach(XmlNode key in keys)
 			{
-				XmlAttribute name = word.Attributes["name"];
+				XmlAttribute name = key.Attributes["name"];
 				if (name != null) 
 				{
 					if (!hash.ContainsKey(name.Value))
-						hash.Add(name.Value, word.InnerText);
+						hash.Add(name.Value, key.InnerText);
 				}
 			}
 		}
@@ -352,8 +352,8 @@ namespace Node.Xml
 
                             foreach (string xpath in xpaths)
                             {
-                                XmlNode xpath1 = ParseXPath(xpath, parent);
-                                if (xpath1 != null) xpath1.ParentNode.RemoveChild(xpath1);
+                                XmlNode removed = ParseXPath(xpath, parent);
+                                if (removed != null) removed.ParentNode.RemoveChild(removed);
                             }
                         }
                     }
@@ -652,19 +652,19 @@ namespace Node.Xml
         private string ParseSQL(string configCommand, ArrayList parameters) 
 		{
 			string dataCommand = configCommand;
-			int backOffset = -1, placeOffest = 0;
+			int backOffset = -1, placeOffset = 0;
 			string key;
 
 			do 
 			{
 
-				placeOffest = dataCommand.IndexOf("@", placeOffest);
-				if (placeOffest >= 0)
+				placeOffset = dataCommand.IndexOf("@", placeOffset);
+				if (placeOffset >= 0)
 				{
-					backOffset = dataCommand.IndexOf("@", placeOffest + 1);
-					if (backOffset >= placeOffest + 1)
+					backOffset = dataCommand.IndexOf("@", placeOffset + 1);
+					if (backOffset >= placeOffset + 1)
 					{
-						key = dataCommand.Substring(placeOffest + 1, backOffset-placeOffest-1);
+						key = dataCommand.Substring(placeOffset + 1, backOffset-placeOffset-1);
 						string val = null;
 						if (hash.Contains(key))
 							val = hash[key] + "";
@@ -676,7 +676,7 @@ namespace Node.Xml
 						{
 							dataCommand = Parameter.Bind(dataCommand, "@" + key + "@", val, parameters);
 						}
-						placeOffest++;
+						placeOffset++;
 					}
 					else
 						break;
@@ -687,7 +687,7 @@ namespace Node.Xml
 				}
 
 
-			} while (placeOffest >= 0 && placeOffest < dataCommand.Length);
+			} while (placeOffset >= 0 && placeOffset < dataCommand.Length);
 
 			return dataCommand;
 		}
@@ -913,9 +913,8 @@ namespace Node.Xml
 				{
 					object[] values = GetConditionalValues(columnNodes.Item(index), parent, dr);
 
-					bool isNot = false;
 					XmlAttribute attType = columnNodes.Item(index).Attributes["type"];
-					isNot = (attType != null && attType.Value.Equals("!"));
+					bool isNot = (attType != null && attType.Value.Equals("!"));
 					//if it passes the conditional test
 					if ((!isNot && MeetsConditional(values[0],values[1] + "")) || (isNot && !MeetsConditional(values[0],values[1] + ""))) 
 					{
@@ -964,9 +963,8 @@ namespace Node.Xml
 
 						object[] values = GetConditionalValues(columnNodes.Item(index), parent, dr);
 
-						bool isNot = false;
 						XmlAttribute attType = columnNodes.Item(index).Attributes["type"];
-						isNot = (attType != null && attType.Value.Equals("!"));
+						bool isNot = (attType != null && attType.Value.Equals("!"));
 						//if it passes the conditional test
 						if ((!isNot && MeetsConditional(values[0],values[1] + "")) || (isNot && !MeetsConditional(values[0],values[1] + ""))) 
 						{
