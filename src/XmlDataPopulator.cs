@@ -223,13 +223,13 @@ namespace Node.Xml
 			XmlNode dataSource = mappingDoc.SelectSingleNode("/MappingScript/DataSource");
 			if (dataSource != null) 
 			{
-				string temp = InitializeDataSource(dataSource);
-				if (temp.Equals(SUCCESS)) 
+				string dataSourceStatus = InitializeDataSource(dataSource);
+				if (dataSourceStatus.Equals(SUCCESS)) 
 				{
 					status = InitializePrimaryKeyIdentity(mappingDoc);
 				}
 				else
-					status = temp;
+					status = dataSourceStatus;
 			}
 			else {
 				status = InitializePrimaryKeyIdentity(mappingDoc);
@@ -354,8 +354,7 @@ namespace Node.Xml
 			XmlNode sql = mapping.SelectSingleNode("SQL");
 			if (rootXPaths != null && sql != null)
 			{
-				XmlNodeList[] rootInstanceNodesList = null;
-				rootInstanceNodesList = new XmlNodeList[rootXPaths.Count];
+				XmlNodeList[] rootInstanceNodesList = new XmlNodeList[rootXPaths.Count];
 				for (int j = 0; j < rootXPaths.Count; j++)
 					rootInstanceNodesList[j] = xmlInstanceRoot.SelectNodes(rootXPaths.Item(j).InnerText, namespaceMgr);
 
@@ -407,8 +406,8 @@ namespace Node.Xml
 					XmlNode instanceKeysNode = mapping.SelectSingleNode("InstanceKeys");
 					if (instanceKeysNode != null) 
 					{							
-						XmlNodeList instanceKeysAlternate = instanceKeysNode.SelectNodes("Key");
-						foreach (XmlNode instanceKey in instanceKeysAlternate) 
+						XmlNodeList instanceKeyNodes = instanceKeysNode.SelectNodes("Key");
+						foreach (XmlNode instanceKey in instanceKeyNodes) 
 						{
 							XmlAttribute nameAttribute = instanceKey.Attributes["name"];
 							rootInstanceNode = rootInstanceNodes[0];				
@@ -537,7 +536,7 @@ namespace Node.Xml
 							bool canInsert = true;
 							foreach (XmlNode instanceNode in rootInstanceNodes) 
 							{
-								if (!MeetsSQLCondtion(sql, instanceNode)) 
+								if (!MeetsSQLCondition(sql, instanceNode)) 
 								{
 									canInsert = false;
 									break;
@@ -642,8 +641,8 @@ namespace Node.Xml
 					// Removes all the left over key values.
 					if (instanceKeysNode != null) 
 					{							
-						XmlNodeList instanceKeysAlternate = instanceKeysNode.SelectNodes("Key");
-						foreach (XmlNode instanceKey in instanceKeysAlternate) 
+						XmlNodeList instanceKeyNodes = instanceKeysNode.SelectNodes("Key");
+						foreach (XmlNode instanceKey in instanceKeyNodes) 
 						{
 							XmlAttribute nameAttribute = instanceKey.Attributes["name"];
 							instanceKeys.Remove(nameAttribute.Value);
@@ -679,7 +678,7 @@ namespace Node.Xml
 			if (sql != null) 
 			{
 				XmlNode replaceWithNull = sql.Attributes["replaceWithNull"];
-				bool nullValues = (replaceWithNull != null && replaceWithNull.Value.Equals("true"))?true:false;
+				bool nullValues = replaceWithNull != null && replaceWithNull.Value.Equals("true");
 				ArrayList parameters = new ArrayList();
 				string parsedSQL = ParseSQL(sql.InnerText, nullValues, parameters);
 				result = new DataTable();
@@ -769,8 +768,8 @@ namespace Node.Xml
 									}
 									if (foundBefore && foundAfter) 
 									{
-										String temp = sqlCommand.Substring(startIdx, endIdx - startIdx);
-										sqlCommand = sqlCommand.Replace(temp, "is null");
+										String condition = sqlCommand.Substring(startIdx, endIdx - startIdx);
+										sqlCommand = sqlCommand.Replace(condition, "is null");
 										endIdx = startIdx + 7;
 									}
 								}
@@ -1246,7 +1245,7 @@ namespace Node.Xml
 		///<param name="sql">SQL Xml Node containing the conditions we must first check.</param>
 		///<param name="parent">Parent Xml Node that is the current instance.</param>
 		///<returns>true if the parent matches, or false if it does not.</returns>
-		private bool MeetsSQLCondtion(XmlNode sql, XmlNode parent) 
+		private bool MeetsSQLCondition(XmlNode sql, XmlNode parent) 
 		{
 			bool meetsSQL = false;
 			XmlAttribute conditionsAttribute = sql.Attributes["condition"];
