@@ -165,9 +165,9 @@ namespace Node.Xml
 			}			
 		}
 
-		public string GetSchemaString(string url, bool bFormat, int identation)
+		public string GetSchemaString(string url, bool bFormat, int indentation)
 		{
-			return GetSchemaString(new Uri(url), bFormat, identation);
+			return GetSchemaString(new Uri(url), bFormat, indentation);
 		}
 
 		public string GetSchemaString(string url, string server, string userName, string password, bool bFormat, int indentation)
@@ -211,10 +211,7 @@ namespace Node.Xml
 				//Read xml
 				while (reader.Read()) ;
 
-				if(validationMessage.Length == 0)
-					return true;
-				else
-					return false;
+				return validationMessage.Length == 0;
 			}
 			catch(Exception e)
 			{
@@ -258,10 +255,7 @@ namespace Node.Xml
 				//Read xml
 				while (reader.Read()) ;
 			
-				if(validationMessage.Length == 0)
-					return true;
-				else
-					return false;
+				return validationMessage.Length == 0;
 			}
 			catch(Exception e)
 			{
@@ -295,7 +289,6 @@ namespace Node.Xml
 		{
 			try
 			{
-				XmlTextReader reader = null;
 				XmlUrlResolver resolver = new XmlUrlResolver();
 
 				//Fill in the actual proxy, user name and pass vars
@@ -314,7 +307,7 @@ namespace Node.Xml
 				}
 
 				//Create xmlreader and reader
-				using (reader = new XmlTextReader(url.OriginalString))
+				using (XmlTextReader reader = new XmlTextReader(url.OriginalString))
 				{
 					reader.XmlResolver = resolver;
 					return GetSchemas(new XmlTextReader[]{reader}, resolver)[0];
@@ -326,9 +319,9 @@ namespace Node.Xml
 			}
 		}
 
-		public string GetSchemaString(Uri url, bool bFormat, int identation)
+		public string GetSchemaString(Uri url, bool bFormat, int indentation)
 		{
-			return GetSchemaString(url, null, null, null, bFormat, identation);
+			return GetSchemaString(url, null, null, null, bFormat, indentation);
 		}
 
 		public string GetSchemaString(Uri url, string server, string userName, string password, bool bFormat, int indentation)
@@ -708,7 +701,7 @@ namespace Node.Xml
 				else if(type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_FLOAT ||
 						type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_DECIMAL ||
 						type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_DOUBLE)
-					xmlWriter.WriteString(((float)random.Next(RANDOM_VALUE) / (float) random.Next(RANDOM_LOWER, RANDOM_UPPER)).ToString("#.00",CultureInfo.InvariantCulture));
+					xmlWriter.WriteString(((float)random.Next(RANDOM_VALUE) / random.Next(RANDOM_LOWER, RANDOM_UPPER)).ToString("#.00",CultureInfo.InvariantCulture));
 				else if(type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_QNAME)
 					xmlWriter.WriteString(QUALIFIED_NAME_VALUE + random.Next(RANDOM_VALUE).ToString(CultureInfo.CurrentCulture));
 				else if(type.ToLower(CultureInfo.CurrentCulture).Trim() == XSD_TYPE_DATE)
