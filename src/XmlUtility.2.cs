@@ -99,11 +99,9 @@ namespace Node.Xml
         /// </summary>
         public static string toXmlDateTime(DateTime dateTime)
         {
-            string date = "";
-
             // A space separates date and time, e.g. "2014-08-02 10:10:05", not the 'T' that
             // xs:dateTime uses.
-            date = toXmlDate(dateTime) + " " + toXmlTime(dateTime);
+            string date = toXmlDate(dateTime) + " " + toXmlTime(dateTime);
             
             return date;
         }
@@ -119,8 +117,6 @@ namespace Node.Xml
 
         public static string toXmlString(XmlDocument xmlDocument, int indentation, char quoteChr)
         {
-            string xmlString = "";
-
             StringBuilder stringBuilder = new StringBuilder();
             StringWriter stringWriter = new StringWriter(stringBuilder, CultureInfo.CurrentCulture);
             XmlTextWriter xmlWriter = new XmlTextWriter(stringWriter);
@@ -136,7 +132,7 @@ namespace Node.Xml
 
             // The text is read before Close, so anything the writer still holds at that point is
             // not part of the result.
-            xmlString = stringBuilder.ToString();
+            string xmlString = stringBuilder.ToString();
             xmlWriter.Close();
             stringWriter.Close();
 
